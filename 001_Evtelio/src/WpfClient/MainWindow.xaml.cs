@@ -874,9 +874,9 @@ namespace WpfClient
             }
             if (lv == this.libraryAppsLV) {
                 lock (this.libraryApps) {
-                    for (int i = lv.DataList.Count - 1; i >= 0; i--) {
-                        if (lv.DataList[i].CloudPkgId == appItem.CloudPkgId)
-                            lv.DataList.RemoveAt(i);
+                    for (int i = this.libraryApps.Count - 1; i >= 0; i--) {
+                        if (this.libraryApps[i].CloudPkgId == appItem.CloudPkgId)
+                            this.libraryApps.RemoveAt(i);
                     }
                 }
             }
@@ -920,10 +920,10 @@ namespace WpfClient
                 }
                 if (lv == this.libraryAppsLV) {
                     lock (this.libraryApps) {
-                        for (int i = lv.DataList.Count - 1; i >= 0; i--) {
-                            if (lv.DataList[i].CloudPkgId == x.PkgId) {
+                        for (int i = this.libraryApps.Count - 1; i >= 0; i--) {
+                            if (this.libraryApps[i].CloudPkgId == x.PkgId) {
                                 LibraryAppItem y = LibraryAppItem.FromLibApp(x, x.Category);
-                                lv.DataList[i] = y;
+                                this.libraryApps[i] = y;
                             }
                         }
                     }
