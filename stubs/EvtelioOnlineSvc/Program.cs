@@ -14,22 +14,6 @@ using App = AppsView.EvtelioOnlineSvc.App;
 
 namespace EvtelioOnlineSvc
 {
-    [ServiceContract(Name = "IEvtelioOnlineSvc")]
-    public interface IEvtelioOnlineSvc
-    {
-        [OperationContract] AccountInfo AccountLogin(string userName, string password);
-        [OperationContract] MembershipCreateStatus AccountCreate(string userName, string password, int subscribeNews, AccountUsageInfo usageInfo);
-        [OperationContract] bool AccountIsActivated(string userName, string password);
-        [OperationContract] bool AccountSendActivationEmail(string userName, int subscribeNews, AccountUsageInfo usageInfo);
-        [OperationContract] void AccountSetClientSetings(string userName, string password, ClientSettings clientSettings);
-        [OperationContract] App[] LibraryAppsById(string userName, string password, string[] pkgIds);
-        [OperationContract] App[] LibraryApps(string userName, string password, string category);
-        [OperationContract] App[] LibraryMyApps(string userName, string password);
-        [OperationContract] App[] LibraryPublicApps();
-        [OperationContract] void LibraryFavorite(string userName, string password, bool add, string[] pkgIds);
-        [OperationContract] void LibraryVote(string userName, string password, string pkgId, bool works);
-    }
-
     public class Account
     {
         public string Password;
@@ -42,7 +26,7 @@ namespace EvtelioOnlineSvc
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class OnlineSvc : IEvtelioOnlineSvc
+    public class OnlineSvc : LoginAccount.EvtelioOnlineSvc.IEvtelioOnlineSvc, AppsView.EvtelioOnlineSvc.IEvtelioOnlineSvc
     {
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, int[]> Votes = new Dictionary<string, int[]>();
@@ -178,7 +162,10 @@ namespace EvtelioOnlineSvc
         {
             string catalogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.xml");
             ServiceHost host = new ServiceHost(new OnlineSvc(catalogFile), new Uri(url));
-            host.AddServiceEndpoint(typeof(IEvtelioOnlineSvc), new BasicHttpBinding(), "");
+            // The service's one contract, as the client's two references each see a part of it.
+            BasicHttpBinding binding = new BasicHttpBinding();
+            host.AddServiceEndpoint(typeof(LoginAccount.EvtelioOnlineSvc.IEvtelioOnlineSvc), binding, "");
+            host.AddServiceEndpoint(typeof(AppsView.EvtelioOnlineSvc.IEvtelioOnlineSvc), binding, "");
             host.Open();
             return host;
         }
