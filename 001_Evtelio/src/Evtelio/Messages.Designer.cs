@@ -13,8 +13,6 @@ namespace Evtelio {
 
         private static global::System.Resources.ResourceManager resourceMan;
 
-        private static global::System.Globalization.CultureInfo resourceCulture;
-
         internal Messages() {
         }
 
@@ -29,61 +27,61 @@ namespace Evtelio {
 
         public static string ConfirmClearData {
             get {
-                return ResourceManager.GetString("ConfirmClearData", resourceCulture);
+                return ResourceManager.GetString("ConfirmClearData");
             }
         }
 
         public static string ConfirmRemovePkg {
             get {
-                return ResourceManager.GetString("ConfirmRemovePkg", resourceCulture);
+                return ResourceManager.GetString("ConfirmRemovePkg");
             }
         }
 
         public static string ConfirmStopApp {
             get {
-                return ResourceManager.GetString("ConfirmStopApp", resourceCulture);
+                return ResourceManager.GetString("ConfirmStopApp");
             }
         }
 
         public static string Confirmation {
             get {
-                return ResourceManager.GetString("Confirmation", resourceCulture);
+                return ResourceManager.GetString("Confirmation");
             }
         }
 
         public static string FailedFavorite {
             get {
-                return ResourceManager.GetString("FailedFavorite", resourceCulture);
+                return ResourceManager.GetString("FailedFavorite");
             }
         }
 
         public static string FailedLibRetrieve {
             get {
-                return ResourceManager.GetString("FailedLibRetrieve", resourceCulture);
+                return ResourceManager.GetString("FailedLibRetrieve");
             }
         }
 
         public static string FailedLibRetrieveServerUnavailable {
             get {
-                return ResourceManager.GetString("FailedLibRetrieveServerUnavailable", resourceCulture);
+                return ResourceManager.GetString("FailedLibRetrieveServerUnavailable");
             }
         }
 
         public static string FailedUpdateCheck {
             get {
-                return ResourceManager.GetString("FailedUpdateCheck", resourceCulture);
+                return ResourceManager.GetString("FailedUpdateCheck");
             }
         }
 
         public static string FailedUpdateCheckServerUnavailable {
             get {
-                return ResourceManager.GetString("FailedUpdateCheckServerUnavailable", resourceCulture);
+                return ResourceManager.GetString("FailedUpdateCheckServerUnavailable");
             }
         }
 
         public static string RemovePkgFavoriteTooPkg {
             get {
-                return ResourceManager.GetString("RemovePkgFavoriteTooPkg", resourceCulture);
+                return ResourceManager.GetString("RemovePkgFavoriteTooPkg");
             }
         }
     }

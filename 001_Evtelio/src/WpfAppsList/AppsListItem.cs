@@ -117,8 +117,14 @@ namespace WpfAppsList
                 Image.Source = ToImageSource(AppItem.Image);
         }
 
+        /// <summary>
+        /// An item of the account's own list is a favorite; any other is one when the main window says so.
+        /// </summary>
         private bool IsFavorite()
         {
+            LibraryAppItem libraryAppItem = AppItem as LibraryAppItem;
+            if (libraryAppItem != null && libraryAppItem.MyApp)
+                return true;
             AppStateChecker.DelegateAppStateCheck isFavorite = AppStateSingleton.Instance.appState.IsFavorite;
             return isFavorite != null && isFavorite(AppItem);
         }
