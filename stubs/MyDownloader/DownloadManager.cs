@@ -116,14 +116,13 @@ namespace MyDownloader.Core
         }
 
         /// <summary>
-        /// Adds a download of url into localFile; segments is how many connections the full manager would use.
+        /// Adds a download of url into localFile, to be started by its Start; segments is how many connections the
+        /// full manager would use.
         /// </summary>
-        public Downloader Add(string url, string localFile, int segments, object callerData, bool autoStart)
+        public Downloader Add(string url, string localFile, int segments, object callerData)
         {
             Downloader downloader = new Downloader(url, localFile, callerData);
             lock (downloads) { downloads.Add(downloader); }
-            if (autoStart)
-                downloader.Start();
             return downloader;
         }
 

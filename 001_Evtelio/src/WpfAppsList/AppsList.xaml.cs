@@ -202,7 +202,7 @@ namespace WpfAppsList
             string localFile = Path.Combine(GetDownloadDir(), appItem.CloudPkgId + ".evtelio.exe");
             WpfDownloaderLibData data = new WpfDownloaderLibData() { appItem = appItem, lv = this, integrate = integrate };
             appItem.DownloadProgress = 0;
-            Downloader downloader = DownloadManager.Instance.Add(appItem.PkgUrl, localFile, segments, data, false);
+            Downloader downloader = DownloadManager.Instance.Add(appItem.PkgUrl, localFile, segments, data);
             downloader.ProgressChanged += (s, e) => appItem.DownloadProgress = downloader.Progress;
             downloader.Ended += Downloader_Ended;
             downloader.Start();
