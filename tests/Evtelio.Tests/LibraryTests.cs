@@ -133,7 +133,7 @@ namespace Evtelio.Tests
                 key.SetValue("BuildUid", "b-1001");
                 key.SetValue("Version", "1.2.0");
                 key.SetValue("EngineVersion", "2.0.781");
-                key.SetValue("Integrated", 1);
+                key.SetValue("Integrated", 0);
             }
             try {
                 Assert.Contains(VirtPackage.DeployedApps(), a => a.AppID == "Test Deployed App");
@@ -143,6 +143,8 @@ namespace Evtelio.Tests
                 Assert.Equal("b-1001", item.BuildUid);
                 Assert.Equal("1.2.0", item.Version);
                 Assert.Equal("2.0.781", item.EngineVersion);
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\VOS\Test Deployed App", true))
+                    key.SetValue("Integrated", 1);
                 Assert.True(item.IsIntegrated());
                 Assert.Null(DeployedApp.FromAppID("No Such App"));
             }

@@ -162,6 +162,10 @@ namespace WpfAppsList
         /// </summary>
         public void ForceRefreshByCloudPkgId(string cloudPkgId, bool reloadImage)
         {
+            if (!Dispatcher.CheckAccess()) {
+                Dispatcher.BeginInvoke(new Action(() => ForceRefreshByCloudPkgId(cloudPkgId, reloadImage)));
+                return;
+            }
             foreach (AppsListItem item in ItemsControl.Items.OfType<AppsListItem>())
                 if (item.AppItem.CloudPkgId == cloudPkgId)
                     item.Refresh(reloadImage);

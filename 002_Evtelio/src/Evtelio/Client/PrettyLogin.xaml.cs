@@ -147,6 +147,8 @@ namespace Evtelio.Client
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
+            if (waitActivaterTimer != null)
+                waitActivaterTimer.Stop();
             DialogResult = false;
         }
 
@@ -195,8 +197,8 @@ namespace Evtelio.Client
                     case LoginAccount.EvtelioOnlineSvc.MembershipCreateStatus.Success:
                         // Go "wait" mode
                         CurMode = Mode.WaitActivation;
-                        // Polls every 3 seconds on the UI thread. Only the activation tick stops
-                        // it.
+                        // Polls every 3 seconds on the UI thread. The activation tick or Cancel
+                        // stops it.
                         waitActivaterTimer = new DispatcherTimer();
                         waitActivaterTimer.Interval = new TimeSpan(0, 0, 3);
                         waitActivaterTimer.Tick += new EventHandler(WaitActivationTimer_Tick);

@@ -5,8 +5,6 @@ namespace Evtelio.Client.AppsView
 {
     public class DeployedAppItem : AppItem
     {
-        private bool integrated;
-
         public string CarrierExeName { get; set; }
         public string EngineVersion { get; set; }
 
@@ -29,14 +27,14 @@ namespace Evtelio.Client.AppsView
                 BuildUid = dApp.BuildUid,
                 Version = dApp.Version,
                 CarrierExeName = dApp.CarrierExeName,
-                EngineVersion = dApp.EngineVersion,
-                integrated = dApp.Integrated
+                EngineVersion = dApp.EngineVersion
             };
         }
 
         public bool IsIntegrated()
         {
-            return integrated;
+            DeployedApp dApp = DeployedApp.FromAppID(AppID);
+            return dApp != null && dApp.Integrated;
         }
     }
 
