@@ -1748,9 +1748,10 @@ namespace WpfClient
                 lock (login.Lock) { login.accountInfo.ClientSettings = clientSettingsForm.ClientSettings; }
                 // Save settings
                 try {
-                    LoginAccount.EvtelioOnlineSvc.EvtelioOnlineSvcClient client = new LoginAccount.EvtelioOnlineSvc.EvtelioOnlineSvcClient();
-                    client.AccountSetClientSetings(LoginSingleton.UserName(), LoginSingleton.Password(), clientSettingsForm.ClientSettings);
-                    client.Close();
+                    using (LoginAccount.EvtelioOnlineSvc.EvtelioOnlineSvcClient client = new LoginAccount.EvtelioOnlineSvc.EvtelioOnlineSvcClient()) {
+                        client.AccountSetClientSetings(LoginSingleton.UserName(), LoginSingleton.Password(), clientSettingsForm.ClientSettings);
+                        client.Close();
+                    }
                 }
                 catch {
                     System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorSavingProfile);
@@ -2071,10 +2072,9 @@ namespace WpfClient
                     Evtelio.Client.Properties.Settings.Default.RegularLeft = this.Left;
                     Evtelio.Client.Properties.Settings.Default.RegularWidth = this.Width;
                     Evtelio.Client.Properties.Settings.Default.RegularHeight = this.Height;
-                    if (Evtelio.Client.Properties.Settings.Default.RegularMaximized)
-                        WindowState = System.Windows.WindowState.Maximized;
-                    else
-                        WindowState = System.Windows.WindowState.Normal;
+                    Evtelio.Client.Properties.Settings.Default.RegularMaximized =
+                        WindowState == System.Windows.WindowState.Maximized;
+                    WindowState = System.Windows.WindowState.Normal;
                 }
                 Evtelio.Client.Properties.Settings.Default.MiniMode = miniMode;
                 Evtelio.Client.Properties.Settings.Default.Save();

@@ -31,8 +31,8 @@ namespace Evtelio.Client
         {
             var res = ShowDialog();
             if (res == true)
-                return false;
-            return true;
+                return true;
+            return false;
         }
         private void registerBtn_Click(object sender, RoutedEventArgs e)
         {

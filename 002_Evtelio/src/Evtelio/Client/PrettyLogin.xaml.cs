@@ -25,6 +25,9 @@ namespace Evtelio.Client
             set
             {
                 curMode = value;
+                // Polling belongs to the wait screen, so leaving it stops the poll.
+                if (curMode != Mode.WaitActivation && waitActivaterTimer != null)
+                    waitActivaterTimer.Stop();
                 switch (curMode)
                 {
                     case Mode.Login:
@@ -119,14 +122,21 @@ namespace Evtelio.Client
             }
         }
 
-        // Returns false when the dialog was confirmed.
-        // Returns true otherwise.
+        // Returns true when the dialog was confirmed.
+        // Returns false otherwise.
         public bool Login()
         {
             if (this.ShowDialog() == true)
-                return false;
-            else
                 return true;
+            else
+                return false;
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            if (waitActivaterTimer != null)
+                waitActivaterTimer.Stop();
+            base.OnClosed(e);
         }
 
         /// <summary>
@@ -147,8 +157,6 @@ namespace Evtelio.Client
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            if (waitActivaterTimer != null)
-                waitActivaterTimer.Stop();
             DialogResult = false;
         }
 
@@ -197,8 +205,8 @@ namespace Evtelio.Client
                     case LoginAccount.EvtelioOnlineSvc.MembershipCreateStatus.Success:
                         // Go "wait" mode
                         CurMode = Mode.WaitActivation;
-                        // Polls every 3 seconds on the UI thread. The activation tick or Cancel
-                        // stops it.
+                        // Polls every 3 seconds on the UI thread. Leaving the wait screen or
+                        // closing the window stops it.
                         waitActivaterTimer = new DispatcherTimer();
                         waitActivaterTimer.Interval = new TimeSpan(0, 0, 3);
                         waitActivaterTimer.Tick += new EventHandler(WaitActivationTimer_Tick);
