@@ -846,8 +846,8 @@ namespace WpfClient
                 string cacheFile = Path.Combine(Utils.MyPath(), AppsListItem.CacheRoot(wpfCacheCorrectionParams.libraryName));
                 // On any change, the whole cache file is rewritten from the online list, not
                 // merged with the cached one.
-                var appItemsX = LibraryAppItem.FromLibApps(onlineApps);
-                LibraryAppItem.SaveObjects(cacheFile, appItemsX);
+                var onlineAppItems = LibraryAppItem.FromLibApps(onlineApps);
+                LibraryAppItem.SaveObjects(cacheFile, onlineAppItems);
                 // Update UI
                 lv.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
                     this.WpfCacheCorrectionUi(lv, newOnlineApps, removedOnlineApps, updatedOnlineApps);
@@ -911,19 +911,17 @@ namespace WpfClient
                 this.RemoveAppItemByCloudPkgId(lv, appItem);
             }
             
-            foreach (AppsView.EvtelioOnlineSvc.App x in updatedOnlineApps) {
+            foreach (AppsView.EvtelioOnlineSvc.App updatedApp in updatedOnlineApps) {
                 for (int i = lv.DataList.Count - 1; i >= 0; i--) {
-                    if (lv.DataList[i].CloudPkgId == x.PkgId) {
-                        LibraryAppItem y = LibraryAppItem.FromLibApp(x, x.Category);
-                        lv.DataList[i] = y;
+                    if (lv.DataList[i].CloudPkgId == updatedApp.PkgId) {
+                        lv.DataList[i] = LibraryAppItem.FromLibApp(updatedApp, updatedApp.Category);
                     }
                 }
                 if (lv == this.libraryAppsLV) {
                     lock (this.libraryApps) {
                         for (int i = this.libraryApps.Count - 1; i >= 0; i--) {
-                            if (this.libraryApps[i].CloudPkgId == x.PkgId) {
-                                LibraryAppItem y = LibraryAppItem.FromLibApp(x, x.Category);
-                                this.libraryApps[i] = y;
+                            if (this.libraryApps[i].CloudPkgId == updatedApp.PkgId) {
+                                this.libraryApps[i] = LibraryAppItem.FromLibApp(updatedApp, updatedApp.Category);
                             }
                         }
                     }
@@ -1339,7 +1337,7 @@ namespace WpfClient
             AppActionEventArgs e = (AppActionEventArgs)_e;
             AppsListItem item = (AppsListItem)sender;
             AppItem appItem = item.AppItem;
-            AppsList appsList = (AppsList)e.lv;
+            AppsList appsList = e.lv;
             // This handler is shared by the catalog, favorites, updates and favorites-window
             // lists. Only library and update items are handled.
             if (appItem is LibraryAppItem || appItem is UpdateAppItem)
@@ -1394,15 +1392,15 @@ namespace WpfClient
             AppActionEventArgs e = (AppActionEventArgs)_e;
             AppsListItem item = (AppsListItem)sender;
             AppItem appItem = item.AppItem;
-            AppsList appsList = (AppsList)e.lv;
+            AppsList appsList = e.lv;
             int exitCode = 0;
             if (appItem is DeployedAppItem)
             {
-                DeployedAppItem i = (DeployedAppItem)appItem;
+                DeployedAppItem dai = (DeployedAppItem)appItem;
                 if (e.Action == AppActionType.Run)
                 {
                     item.BeginProgressBar(true, false);
-                    object[] data1 = new object[] { item, i };
+                    object[] data1 = new object[] { item, dai };
                     Thread t = new Thread(new ParameterizedThreadStart(this.RunApp));
                     t.Start(data1);
                 }
@@ -1438,7 +1436,7 @@ namespace WpfClient
                                 break;
                         }
                     }
-                    object[] data1 = new object[] { (AppsList)e.lv, item, appItems };
+                    object[] data1 = new object[] { e.lv, item, appItems };
                     Thread t1 = new Thread(new ParameterizedThreadStart(this.RemovePkg));
                     t1.Start(data1);
                 }
@@ -1450,7 +1448,7 @@ namespace WpfClient
                         item.EndProgressBar();
                         return;
                     }
-                    object[] data1 = new object[] { (AppsList)e.lv, item, appItems };
+                    object[] data1 = new object[] { e.lv, item, appItems };
                     Thread t1 = new Thread(new ParameterizedThreadStart(this.ClearData));
                     t1.Start(data1);
                 }
@@ -1462,7 +1460,7 @@ namespace WpfClient
                         item.EndProgressBar();
                         return;
                     }
-                    object[] data1 = new object[] { (AppsList)e.lv, item, appItems };
+                    object[] data1 = new object[] { e.lv, item, appItems };
                     Thread t1 = new Thread(new ParameterizedThreadStart(this.StopApp));
                     t1.Start(data1);
                 }
@@ -1470,24 +1468,24 @@ namespace WpfClient
                 // checks above.
                 if (e.Action == AppActionType.EditInPackageEditor)
                 {
-                    string pe = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-                    pe = Path.Combine(pe, "PackageEditor.exe");
+                    string packageEditor = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                    packageEditor = Path.Combine(packageEditor, "PackageEditor.exe");
                     // The carrier path is quoted so paths with spaces reach the editor as one
                     // argument.
-                    if (!Utils.ExecProg(pe, "\"" + i.CarrierExeName + "\"", ref exitCode, false)) {
-                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorEditing + " '" + i.AppID + "'");
+                    if (!Utils.ExecProg(packageEditor, "\"" + dai.CarrierExeName + "\"", ref exitCode, false)) {
+                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorEditing + " '" + dai.AppID + "'");
                         return;
                     }
                 }
                 else if (e.Action == AppActionType.IntegrateTemporarily) {
-                    if (!Utils.ExecProg(i.CarrierExeName, "-Vintegrate", ref exitCode, false) || exitCode != 0) {
-                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + i.AppID + "'");
+                    if (!Utils.ExecProg(dai.CarrierExeName, "-Vintegrate", ref exitCode, false) || exitCode != 0) {
+                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + dai.AppID + "'");
                         return;
                     }
                 }
                 else if (e.Action == AppActionType.Integrate) {
-                    if (!Utils.ExecProg(i.CarrierExeName, "-Integrate", ref exitCode, false) || exitCode != 0) {
-                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + i.AppID + "'");
+                    if (!Utils.ExecProg(dai.CarrierExeName, "-Integrate", ref exitCode, false) || exitCode != 0) {
+                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + dai.AppID + "'");
                         return;
                     }
                 }
@@ -1498,13 +1496,13 @@ namespace WpfClient
                     fbd.RootFolder = Environment.SpecialFolder.Desktop;
                     if (fbd.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                         return;
-                    if (!Utils.ExecProg(i.CarrierExeName, "\"-CreateShortcuts:" + fbd.SelectedPath + "\"", ref exitCode, false) || exitCode != 0) {
-                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + i.AppID + "'");
+                    if (!Utils.ExecProg(dai.CarrierExeName, "\"-CreateShortcuts:" + fbd.SelectedPath + "\"", ref exitCode, false) || exitCode != 0) {
+                        System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorIntegrating + " '" + dai.AppID + "'");
                         return;
                     }
                 }
                 else if (e.Action == AppActionType.OpenExeLocalDir) {
-                    Utils.ExecProg("explorer.exe", "/select,\"" + i.CarrierExeName + "\"");
+                    Utils.ExecProg("explorer.exe", "/select,\"" + dai.CarrierExeName + "\"");
                 }
                 else if (e.Action == AppActionType.SetThumbnail || e.Action == AppActionType.ResetThumbnail) {
                     bool set = (e.Action == AppActionType.SetThumbnail ? true : false);
@@ -1779,16 +1777,14 @@ namespace WpfClient
 
         private void MaxRestoreBtn_Click(object sender, RoutedEventArgs e)
         {
-            string _1 = "1";
-            string _2 = "2";
             // The glyph text in MaxRestoreTxt serves as the maximize state flag and must match
             // what LoadWinSize sets.
-            if (this.MaxRestoreTxt.Text == _1) {
+            if (this.MaxRestoreTxt.Text == "1") {
                 this.WindowState = WindowState.Maximized;
-                this.MaxRestoreTxt.Text = _2;
+                this.MaxRestoreTxt.Text = "2";
             } else {
                 this.WindowState = WindowState.Normal;
-                this.MaxRestoreTxt.Text = _1;
+                this.MaxRestoreTxt.Text = "1";
             }
         }
 
@@ -1837,11 +1833,11 @@ namespace WpfClient
 
         private void StudioCaptureAppBtn_Click(object sender, RoutedEventArgs e)
         {
-            string dir = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-            dir = System.IO.Path.Combine(dir, "Packager.exe");
+            string packager = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            packager = System.IO.Path.Combine(packager, "Packager.exe");
             int exitCode = 0;
-            if (!Utils.ExecProg(dir, "", ref exitCode, false)) {
-                System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + dir + "'");
+            if (!Utils.ExecProg(packager, "", ref exitCode, false)) {
+                System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + packager + "'");
             }
             CloseBtn_Click(sender, e);
         }
@@ -1853,11 +1849,11 @@ namespace WpfClient
 
         private void StudioPackageEditorBtn_Click(object sender, RoutedEventArgs e)
         {
-            string dir = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-            dir = System.IO.Path.Combine(dir, "PackageEditor.exe");
+            string packageEditor = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            packageEditor = System.IO.Path.Combine(packageEditor, "PackageEditor.exe");
             int exitCode = 0;
-            if (!Utils.ExecProg(dir, "", ref exitCode, false)) {
-                System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + dir + "'");
+            if (!Utils.ExecProg(packageEditor, "", ref exitCode, false)) {
+                System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + packageEditor + "'");
             }
         }
 
@@ -1985,11 +1981,11 @@ namespace WpfClient
                 string prog = "\"" + form.tbCommand.Text.Trim() + "\"";
                 if (!String.IsNullOrEmpty(form.tbParams.Text.Trim()))
                     prog += " " + form.tbParams.Text.Trim();
-                string pkg = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-                pkg = Path.Combine(pkg, "Packager.exe");
+                string packager = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                packager = Path.Combine(packager, "Packager.exe");
                 int exitCode = 0;
-                if (!Utils.ExecProg(pkg, "-ghostcapture " + prog, ref exitCode, false)) {
-                    System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + pkg + "'");
+                if (!Utils.ExecProg(packager, "-ghostcapture " + prog, ref exitCode, false)) {
+                    System.Windows.MessageBox.Show(Evtelio.Client.Lang.ZalveFen.errorExecuting + " '" + packager + "'");
                 }
             }
         }
@@ -2047,12 +2043,10 @@ namespace WpfClient
                 catch { }
             }
 
-            string _1 = "1";
-            string _2 = "2";
             if (this.WindowState == System.Windows.WindowState.Maximized) {
-                this.MaxRestoreTxt.Text = _2;
+                this.MaxRestoreTxt.Text = "2";
             } else {
-                this.MaxRestoreTxt.Text = _1;
+                this.MaxRestoreTxt.Text = "1";
             }
         }
 
